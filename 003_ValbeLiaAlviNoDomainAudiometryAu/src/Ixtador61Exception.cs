@@ -1,0 +1,16 @@
+using System;
+
+namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61
+{
+    /// <summary>
+    /// Exception for this driver. The given text is kept in a private field.
+    /// </summary>
+    internal class Ixtador61Exception : Exception
+    {
+        string message;
+        public Ixtador61Exception(string message)
+        {
+            this.message = message;
+        }
+    }
+}
