@@ -32,6 +32,20 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 		{
 		}
 
+		/// <summary>
+		/// Reads a record in the layout Encode writes.
+		/// </summary>
+		public TestBatteryDataMessage(TextReader textReader)
+			: base(textReader)
+		{
+			if (RecordTypeValue != RecordType)
+			{
+				throw new IncompatibleStreamContentException();
+			}
+			this.leftEarTestBattery.Decode(textReader);
+			this.rightEarTestBattery.Decode(textReader);
+		}
+
 		public TestBattery LeftEarTestBattery { get { return leftEarTestBattery; } }
 
 		public TestBattery RightEarTestBattery { get { return rightEarTestBattery; } }
@@ -87,7 +101,15 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 				this.alternateTest.Encode(textWriter);
 			}
 
-			public class PureToneData : IEncodable
+			public void Decode(TextReader textReader)
+			{
+				this.pureToneTest.Decode(textReader);
+				this.speechTest.Decode(textReader);
+				this.sisiTest.Decode(textReader);
+				this.alternateTest.Decode(textReader);
+			}
+
+			public class PureToneData : IEncodable, IDecodable
 			{
 				private readonly Field<Measurement> airConductionTestEarField;
 				private readonly Field<Measurement> airConductionMaskingEarField;
@@ -174,6 +196,11 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 				{
 					this.fieldFactory.Encode(textWriter);
 				}
+
+				public void Decode(TextReader textReader)
+				{
+					this.fieldFactory.Decode(textReader);
+				}
 			}
 
 			/// <summary>
@@ -228,7 +255,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 			/// encoded.
 			/// </summary>
 			public class LowAndHighFrequencyMeasurements<TValue>
-				where TValue : IEncodable, new()
+				where TValue : IEncodable, IDecodable, new()
 			{
 				private static readonly Hertz[] LowFrequencies
 					= new[]
@@ -310,6 +337,19 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 						this.highFrequencyMeasurements[frequency].Encode(textWriter);
 					}
 				}
+
+				public virtual void Decode(TextReader textReader)
+				{
+					foreach (Hertz frequency in LowFrequencies)
+					{
+						this.lowFrequencyMeasurements[frequency].Decode(textReader);
+					}
+
+					foreach (Hertz frequency in HighFrequencies)
+					{
+						this.highFrequencyMeasurements[frequency].Decode(textReader);
+					}
+				}
 			}
 
 			/// <summary>
@@ -346,6 +386,12 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 					}
 
 					this.fieldFactory.Encode(textWriter);
+				}
+
+				public override void Decode(TextReader textReader)
+				{
+					base.Decode(textReader);
+					this.fieldFactory.Decode(textReader);
 				}
 			}
 
@@ -403,9 +449,14 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 				{
 					this.fieldFactory.Encode(textWriter);
 				}
+
+				internal void Decode(TextReader textReader)
+				{
+					this.fieldFactory.Decode(textReader);
+				}
 			}
 
-			public class SisiData : IEncodable
+			public class SisiData : IEncodable, IDecodable
 			{
 				/// <summary>
 				/// Two-character codes mapped to pulse heights: " 0" is 5 dB, " 1" is 2 dB, " 2" is
@@ -475,9 +526,14 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 				{
 					fieldFactory.Encode(textWriter);
 				}
+
+				public void Decode(TextReader textReader)
+				{
+					this.fieldFactory.Decode(textReader);
+				}
 			}
 
-			public class AlternateData : IEncodable
+			public class AlternateData : IEncodable, IDecodable
 			{
 				private readonly Field<Measurement> testEarThresholdField;
 				private readonly Field<Measurement> maskingEarThresholdField;
@@ -492,6 +548,11 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 				public void Encode(TextWriter textWriter)
 				{
 					this.fieldFactory.Encode(textWriter);
+				}
+
+				public void Decode(TextReader textReader)
+				{
+					this.fieldFactory.Decode(textReader);
 				}
 			}
 

@@ -1,0 +1,8 @@
+namespace ValbeLia.IxtadorCore.Domain.Model
+{
+    public enum OnOff
+    {
+        Off,
+        On,
+    }
+}
