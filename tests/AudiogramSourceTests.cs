@@ -14,33 +14,43 @@ namespace ValbeLia.Tests
 {
     /// <summary>
     /// The audiogram source on the stand-in device: a temporary folder that AUDIOSTAR_DEVICE
-    /// names. The tests of this class run one at a time, since the variable is the process's.
+    /// names. Tests that use it share one collection, since the variable is the process's.
     /// </summary>
-    public class AudiogramSourceTests : IDisposable
+    [CollectionDefinition("Stand-in device")]
+    public class StandInDeviceCollection
     {
-        internal readonly string Device = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        internal readonly AudiostarAudiogramSource Source;
+    }
 
-        public AudiogramSourceTests()
+    public class StandInDevice : IDisposable
+    {
+        public readonly string Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
+        public readonly AudiostarAudiogramSource Source;
+
+        public StandInDevice()
         {
-            Directory.CreateDirectory(Path.Combine(Device, "sessions"));
-            File.WriteAllText(Path.Combine(Device, "firmware"), "1.1");
-            File.WriteAllText(Path.Combine(Device, "serial"), "AS1234");
-            File.WriteAllText(Path.Combine(Device, "sessions", "2026-01-01.xml"), "<Older/>");
-            File.WriteAllText(Path.Combine(Device, "sessions", "2026-02-01.xml"), "<Newest/>");
-            File.WriteAllText(Path.Combine(Device, "archived.xml"), "<Archived/>");
-            File.WriteAllText(Path.Combine(Device, "connected"), "");
-            Environment.SetEnvironmentVariable("AUDIOSTAR_DEVICE", Device);
+            Directory.CreateDirectory(Path("sessions"));
+            File.WriteAllText(Path("firmware"), "1.1");
+            File.WriteAllText(Path("serial"), "AS1234");
+            File.WriteAllText(Path("sessions/2026-01-01.xml"), "<Older/>");
+            File.WriteAllText(Path("sessions/2026-02-01.xml"), "<Newest/>");
+            File.WriteAllText(Path("archived.xml"), "<Archived/>");
+            File.WriteAllText(Path("connected"), "");
+            Environment.SetEnvironmentVariable("AUDIOSTAR_DEVICE", Folder);
             Source = new AudiostarAudiogramSource { UpdateDateTime = true };
+        }
+
+        public string Path(string name)
+        {
+            return System.IO.Path.Combine(Folder, name);
         }
 
         public void Dispose()
         {
             Source.Stop();
-            Directory.Delete(Device, true);
+            Directory.Delete(Folder, true);
         }
 
-        internal static void WaitFor(Func<bool> condition)
+        public static void WaitFor(Func<bool> condition)
         {
             var stopwatch = Stopwatch.StartNew();
             while (!condition() && stopwatch.ElapsedMilliseconds < 15000)
@@ -50,91 +60,102 @@ namespace ValbeLia.Tests
             Assert.True(condition());
         }
 
-        internal void StartConnected()
+        public void StartConnected()
         {
             Source.Start();
             WaitFor(() => Source.IsEnabled);
+        }
+    }
+
+    [Collection("Stand-in device")]
+    public class AudiogramSourceTests : IDisposable
+    {
+        private readonly StandInDevice device = new StandInDevice();
+
+        public void Dispose()
+        {
+            device.Dispose();
         }
 
         [Fact]
         public void APluggedDeviceIsEnabledWithItsSerialNumberAndFirmware()
         {
-            StartConnected();
+            device.StartConnected();
 
-            Assert.Equal("AS1234", (string)Source.SerialNumber);
-            Assert.Equal(new Version(1, 1), Source.AudioStarVersionInfo);
-            Assert.Equal("Audiostar", (string)Source.InstrumentType);
+            Assert.Equal("AS1234", (string)device.Source.SerialNumber);
+            Assert.Equal(new Version(1, 1), device.Source.AudioStarVersionInfo);
+            Assert.Equal("Audiostar", (string)device.Source.InstrumentType);
         }
 
         [Fact]
         public void RefreshLoadsTheNewestSession()
         {
-            StartConnected();
+            device.StartConnected();
 
-            Source.RefreshMostRecentSession();
+            device.Source.RefreshMostRecentSession();
 
-            WaitFor(() => Source.MostRecentSession != null);
-            Assert.Equal("Newest", Source.MostRecentSession.Name.LocalName);
+            StandInDevice.WaitFor(() => device.Source.MostRecentSession != null);
+            Assert.Equal("Newest", device.Source.MostRecentSession.Name.LocalName);
         }
 
         [Fact]
         public void ASessionTransferLoadsTheArchivedSession()
         {
-            StartConnected();
+            device.StartConnected();
 
-            File.WriteAllText(Path.Combine(Device, "session-transfer"), "");
+            File.WriteAllText(device.Path("session-transfer"), "");
 
-            WaitFor(() => Source.MostRecentSession != null);
-            Assert.Equal("Archived", Source.MostRecentSession.Name.LocalName);
+            StandInDevice.WaitFor(() => device.Source.MostRecentSession != null);
+            Assert.Equal("Archived", device.Source.MostRecentSession.Name.LocalName);
         }
 
         [Fact]
         public void TheCurrentSessionIsReadAndClearedOnThePatient()
         {
-            StartConnected();
+            device.StartConnected();
 
-            Assert.Equal("<Newest/>", Source.GetCurrentXmlSession());
-            Source.ClearSession();
-            Assert.Empty(Directory.GetFiles(Path.Combine(Device, "sessions")));
-            Assert.Equal("", Source.GetCurrentXmlSession());
+            Assert.Equal("<Newest/>", device.Source.GetCurrentXmlSession());
+            device.Source.ClearSession();
+            Assert.Empty(Directory.GetFiles(device.Path("sessions")));
+            Assert.Equal("", device.Source.GetCurrentXmlSession());
         }
 
         [Fact]
         public void UnpluggingDisablesAndClearsTheSession()
         {
-            StartConnected();
-            Source.RefreshMostRecentSession();
-            WaitFor(() => Source.MostRecentSession != null);
+            device.StartConnected();
+            device.Source.RefreshMostRecentSession();
+            StandInDevice.WaitFor(() => device.Source.MostRecentSession != null);
 
-            File.Delete(Path.Combine(Device, "connected"));
+            File.Delete(device.Path("connected"));
 
-            WaitFor(() => !Source.IsEnabled && Source.MostRecentSession == null);
+            StandInDevice.WaitFor(() => !device.Source.IsEnabled && device.Source.MostRecentSession == null);
         }
 
         [Fact]
         public void DisconnectThenStartConnectsAgain()
         {
-            StartConnected();
-            IDeviceConnection connection = Source;
+            device.StartConnected();
+            IDeviceConnection connection = device.Source;
 
             connection.Disconnect();
-            Assert.False(Source.IsEnabled);
+            Assert.False(device.Source.IsEnabled);
             connection.Start();
 
-            WaitFor(() => Source.IsEnabled);
+            StandInDevice.WaitFor(() => device.Source.IsEnabled);
         }
 
         [Fact]
         public void Firmware10ConnectsWithoutSessionTransfers()
         {
-            File.WriteAllText(Path.Combine(Device, "firmware"), "1.0");
-            StartConnected();
+            File.WriteAllText(device.Path("firmware"), "1.0");
+            device.StartConnected();
 
-            File.WriteAllText(Path.Combine(Device, "session-transfer"), "");
+            File.WriteAllText(device.Path("session-transfer"), "");
 
-            WaitFor(() => !File.Exists(Path.Combine(Device, "session-transfer")));
+            StandInDevice.WaitFor(() => !File.Exists(device.Path("session-transfer")));
             Thread.Sleep(200);
-            Assert.Null(Source.MostRecentSession);
+            Assert.Null(device.Source.MostRecentSession);
         }
 
         [Fact]

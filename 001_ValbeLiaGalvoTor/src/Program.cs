@@ -231,6 +231,7 @@ namespace ValbeLia.GalvoTor
                 aboutViewModel.Close += aboutViewModel_Close;
 
                 aboutWindow = new AboutWindow { DataContext = aboutViewModel };
+                aboutWindow.CommandBindings.AddRange(aboutViewModel.CommandBindings);
                 ElementHost.EnableModelessKeyboardInterop(aboutWindow);
                 aboutWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
                 aboutViewModel.PropertyChanged += OnAboutWindowPropertyChanged;
@@ -282,6 +283,7 @@ namespace ValbeLia.GalvoTor
                     serialSettingsViewModel.CurrentSerialPort = facadeConnector.COMPortCreated ?? facadeConnector.SavedPort;
                 }
                 SerialPortSettingsWindow = new SerialPortSettingsWindow { DataContext = serialSettingsViewModel };
+                SerialPortSettingsWindow.CommandBindings.AddRange(serialSettingsViewModel.CommandBindings);
                 ElementHost.EnableModelessKeyboardInterop(SerialPortSettingsWindow);
                 SerialPortSettingsWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
                 SerialPortSettingsWindow.ShowDialog();
@@ -356,6 +358,7 @@ namespace ValbeLia.GalvoTor
                 errorViewModel.ErrorMessagePhrase = String.Format("{0} {1}", ValbeLia.Properties.Resources.UnableToOpenSerialPortPhrase, facadeConnector.SavedPort);
                 errorViewModel.Close += errorViewModel_Close;
                 errorView = new ErrorView { DataContext = errorViewModel };
+                errorView.CommandBindings.AddRange(errorViewModel.CommandBindings);
                 ElementHost.EnableModelessKeyboardInterop(errorView);
                 errorView.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
                 errorView.ShowDialog();
@@ -375,6 +378,7 @@ namespace ValbeLia.GalvoTor
                 errorViewModel.ErrorMessagePhrase = String.Format("{0} {1}", ValbeLia.Properties.Resources.InvalidAudioStarVersionPhrase, audiostarAudiogramSource.AudioStarVersionInfo);
                 errorViewModel.Close += errorViewModel_Close;
                 errorView = new ErrorView { DataContext = errorViewModel };
+                errorView.CommandBindings.AddRange(errorViewModel.CommandBindings);
                 ElementHost.EnableModelessKeyboardInterop(errorView);
                 errorView.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
                 errorView.ShowDialog();
