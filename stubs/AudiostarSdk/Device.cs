@@ -110,7 +110,7 @@ namespace IA.Spirit.SpiritHardware
 
         public IEnumerable<string> XmlSessions
         {
-            get { return SessionFiles().Select(File.ReadAllText).ToList(); }
+            get { return SessionFiles().Select(File.ReadAllText); }
         }
 
         public void ClearSession()
