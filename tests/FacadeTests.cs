@@ -87,6 +87,26 @@ namespace ValbeLia.Tests
         }
 
         [Fact]
+        public void MaskedFreeFieldPointsFillTheSoundFieldAndASessionWithoutSpeechIsSent()
+        {
+            var path = device.Path("sessions/2026-04-01.xml");
+            File.WriteAllText(path, FreeFieldSession);
+
+            stream.Receive(":5473\n");
+
+            var record = stream.WaitForSent(1634);
+            File.Delete(path);
+            Assert.Equal(1634, record.Length);
+            var left = new TestBatteryDataMessage(new StringReader(record.Substring(1, 1629))).LeftEarTestBattery;
+            foreach (var point in new[] { left.PureToneTestPart.LowFrequencyMeasurement(FrequencyUtil.F1000), left.PureToneTestPart.HighFrequencyMeasurement(FrequencyUtil.F10000) })
+            {
+                Assert.Equal(40, (double)point.SoundField.HearingLevel);
+                Assert.Null(point.BoneConductionTestEar);
+                Assert.Null(point.BoneConductionMaskingEar);
+            }
+        }
+
+        [Fact]
         public void WithNoSessionNothingIsSent()
         {
             foreach (var session in Directory.GetFiles(device.Path("sessions")))
@@ -99,6 +119,12 @@ namespace ValbeLia.Tests
             Thread.Sleep(1000);
             Assert.Equal("", stream.Sent);
         }
+
+        private const string FreeFieldTone = @"<Tone><Earside>Left</Earside><ConductionTypes>FF</ConductionTypes><MeasurementType>HL</MeasurementType><SignalTypeMasking>Undefined</SignalTypeMasking><THCondidtion>Unaided</THCondidtion>
+    <TonePoint><Frequency>{0}</Frequency><StatusUT>Heard</StatusUT><IntensityUT>30</IntensityUT><StatusMT>Heard</StatusMT><IntensityMT>40</IntensityMT><IntensityMTMasked>60</IntensityMTMasked></TonePoint></Tone>";
+
+        private static readonly string FreeFieldSession = "<Data xmlns='uuid:ee2fbfd9-47a5-4dc8-a9eb-42d9995802ab'><Session><PureTone>" + string.Format(FreeFieldTone, 1000) +
+            "</PureTone><HighFrequency>" + string.Format(FreeFieldTone, 10000) + "</HighFrequency></Session></Data>";
 
         private const string Session = @"<Data xmlns='uuid:ee2fbfd9-47a5-4dc8-a9eb-42d9995802ab'><Session>
 <PureTone>

@@ -280,9 +280,13 @@ namespace ValbeLia.GalvoTor
         private static void PopulateSpeechPart(XElement xElement, TestBatteryDataMessage testBatteryDataMessage)
         {
             XElement sessionElement = xElement.Element(AudiostarXmlNamespace + SessionMoniker);
-            // Session and SpeechData must both be present, since the calls that follow are made on
-            // them without a null check.
+            // Session must be present. A session without SpeechData has no speech part to fill.
             XElement speechDataElement = sessionElement.Element(AudiostarXmlNamespace + "SpeechData");
+            if (speechDataElement == null)
+            {
+                return;
+            }
+
             // The most recently listed Speech entry decides which test type is reported.
             XElement lastSpeechEarElement = speechDataElement.
                 Descendants(AudiostarXmlNamespace + "Speech").
@@ -601,6 +605,10 @@ namespace ValbeLia.GalvoTor
                                         pureToneData.AirConductionTestEar = unmaskedMeasurment;
                                         pureToneData.AirConductionMaskingEar = maskedMeasurment;
                                     }
+                                    else if (conductionType == FreeFieldConductionValue)
+                                    {
+                                        pureToneData.SoundField = unmaskedMeasurment;
+                                    }
                                     else
                                     {
                                         pureToneData.BoneConductionTestEar = unmaskedMeasurment;
@@ -731,6 +739,10 @@ namespace ValbeLia.GalvoTor
                                     {
                                         pureToneData.AirConductionTestEar = unmaskedMeasurment;
                                         pureToneData.AirConductionMaskingEar = maskedMeasurment;
+                                    }
+                                    else if (conductionType == FreeFieldConductionValue)
+                                    {
+                                        pureToneData.SoundField = unmaskedMeasurment;
                                     }
                                     else
                                     {
