@@ -57,11 +57,13 @@ namespace ValbeLia.GalvoTor
                     return new Configuration();
                 }
 
-                var reader = new StreamReader(path);
-                var xmlSerializer = new XmlSerializer(typeof(Configuration));
-                var configuration = (Configuration)xmlSerializer.Deserialize(reader);
-                reader.Close();
-                return configuration;
+                using (var reader = new StreamReader(path))
+                {
+                    var xmlSerializer = new XmlSerializer(typeof(Configuration));
+                    var configuration = (Configuration)xmlSerializer.Deserialize(reader);
+                    reader.Close();
+                    return configuration;
+                }
             }
             catch (Exception)
             {

@@ -28,6 +28,7 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
         private readonly List<Guid> unregisterClients = new List<Guid>();
         private Guid requestingClient = Guid.Empty;
         private Timer reconnectTimer;
+        private readonly object reconnectTimerLock = new object();
         private bool ignoreConnectionChange;
 
         public PublicInterfaceService(AudiostarAudiogramSource audiogramSource)
@@ -77,12 +78,15 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
                 DeviceConnectionChanged(audiogramSourceData.IsEnabled);
 
                 // A device that comes back, on its own or by timer, ends the reconnect cycle.
-                if (reconnectTimer != null && reconnectTimer.Enabled && audiogramSourceData.IsEnabled)
+                lock (reconnectTimerLock)
                 {
-                    KillReconnectTimer();
+                    if (reconnectTimer != null && reconnectTimer.Enabled && audiogramSourceData.IsEnabled)
+                    {
+                        KillReconnectTimer();
+                    }
                 }
 
-                foreach (var clientId in registeredClients)
+                foreach (var clientId in new List<Guid>(registeredClients))
                 {
                     PostConnectionChanged(clientId);
                 }
@@ -187,12 +191,26 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
         public void Close()
         {
             // Detached first so no data or connection callbacks are posted while clients are told
-            // of shutdown.
+            // of shutdown, and no reconnect is started after it.
             audiogramSourceData.PropertyChanged -= OnAudiogramSourcePropertyChangedEvent;
+            KillReconnectTimer();
             
-            foreach (var clientId in registeredClients)
+            foreach (var clientId in new List<Guid>(registeredClients))
             {
                 PostClosing(clientId);
+            }
+
+            try
+            {
+                host.Close();
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex.Message);
+            }
+            finally
+            {
+                host.Abort();
             }
         }
 
@@ -221,18 +239,6 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
                 {
                     CloseChannel((System.ServiceModel.ICommunicationObject)proxy);
                 }
-            }
-            try
-            {
-                host.Close();
-            }
-            catch (Exception ex)
-            {
-                Logger.Error(ex.Message);
-            }
-            finally
-            {
-                host.Abort();
             }
         }
 
@@ -350,21 +356,24 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
         {
             ((IDeviceConnection)audiogramSourceData).Disconnect();
 
-            if (reconnectTimer == null)
+            lock (reconnectTimerLock)
             {
-                // AutoReset defaults to true, so the timer retries the connect every interval
-                // until IsEnabled turns true and KillReconnectTimer runs.
-                reconnectTimer = new Timer();
-                reconnectTimer.Elapsed += OnReconnectTimer;
-                reconnectTimer.Interval = (int)timeout * 1000;
-                reconnectTimer.Start();
-            }
-            else
-            {
-                // A repeated disconnect restarts the countdown from the full new interval.
-                reconnectTimer.Stop();
-                reconnectTimer.Interval = (int)timeout * 1000;
-                reconnectTimer.Start();
+                if (reconnectTimer == null)
+                {
+                    // AutoReset defaults to true, so the timer retries the connect every interval
+                    // until IsEnabled turns true and KillReconnectTimer runs.
+                    reconnectTimer = new Timer();
+                    reconnectTimer.Elapsed += OnReconnectTimer;
+                    reconnectTimer.Interval = (int)timeout * 1000;
+                    reconnectTimer.Start();
+                }
+                else
+                {
+                    // A repeated disconnect restarts the countdown from the full new interval.
+                    reconnectTimer.Stop();
+                    reconnectTimer.Interval = (int)timeout * 1000;
+                    reconnectTimer.Start();
+                }
             }
         }
 
@@ -375,13 +384,16 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
 
         private void KillReconnectTimer()
         {
-            if (reconnectTimer != null)
+            lock (reconnectTimerLock)
             {
-                reconnectTimer.Stop();
-                reconnectTimer.Elapsed -= OnReconnectTimer;
-                reconnectTimer.Dispose();
-                // Cleared so the next Disconnect builds a new timer.
-                reconnectTimer = null;
+                if (reconnectTimer != null)
+                {
+                    reconnectTimer.Stop();
+                    reconnectTimer.Elapsed -= OnReconnectTimer;
+                    reconnectTimer.Dispose();
+                    // Cleared so the next Disconnect builds a new timer.
+                    reconnectTimer = null;
+                }
             }
         }
         #endregion
