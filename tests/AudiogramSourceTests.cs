@@ -98,15 +98,32 @@ namespace ValbeLia.Tests
             Assert.Equal("Newest", device.Source.MostRecentSession.Name.LocalName);
         }
 
-        [Fact]
-        public void ASessionTransferLoadsTheArchivedSession()
+        [Theory]
+        [InlineData("1.1")]
+        [InlineData("2.0")]
+        public void ASessionTransferLoadsTheArchivedSession(string firmware)
         {
+            File.WriteAllText(device.Path("firmware"), firmware);
             device.StartConnected();
 
             File.WriteAllText(device.Path("session-transfer"), "");
 
             StandInDevice.WaitFor(() => device.Source.MostRecentSession != null);
             Assert.Equal("Archived", device.Source.MostRecentSession.Name.LocalName);
+        }
+
+        [Fact]
+        public void AnEmptyArchiveIsPassedOverAndLaterTransfersStillLoad()
+        {
+            File.WriteAllText(device.Path("archived.xml"), "");
+            device.StartConnected();
+
+            File.WriteAllText(device.Path("session-transfer"), "");
+            StandInDevice.WaitFor(() => !File.Exists(device.Path("session-transfer")));
+            File.WriteAllText(device.Path("archived.xml"), "<Archived/>");
+            File.WriteAllText(device.Path("session-transfer"), "");
+
+            StandInDevice.WaitFor(() => device.Source.MostRecentSession != null);
         }
 
         [Fact]
@@ -143,6 +160,18 @@ namespace ValbeLia.Tests
             connection.Start();
 
             StandInDevice.WaitFor(() => device.Source.IsEnabled);
+        }
+
+        [Fact]
+        public void StopDuringAConnectLeavesTheDeviceDisconnected()
+        {
+            // The plugged device's arrival starts a connect, which takes two seconds.
+            Thread.Sleep(500);
+
+            device.Source.Stop();
+
+            Thread.Sleep(2500);
+            Assert.False(device.Source.IsEnabled);
         }
 
         [Fact]

@@ -115,6 +115,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
                 }
                 if (audiostarNotify != null)
                 {
+                    audiostarNotify.PatientListRequested -= OnPatientListRequested;
                     audiostarNotify.SessionTransfer -= AudiostarNotifyOnSessionTransfer;
                     audiostarNotify = null;
                 }
@@ -140,7 +141,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
 
                         // Session-transfer notifications are tied to the same firmware check as
                         // patient-list requests.
-                        if (audiostarNotify != null && versioniInfo.Major == 1 && versioniInfo.Minor != 0)     // audiostarNotify.PatientListRequested not supported by firmware versions < 1.1
+                        if (audiostarNotify != null && versioniInfo >= new Version(1, 1))     // audiostarNotify.PatientListRequested not supported by firmware versions < 1.1
                         {
                             audiostarNotify.PatientListRequested += OnPatientListRequested;
                             audiostarNotify.SessionTransfer += AudiostarNotifyOnSessionTransfer;
@@ -202,7 +203,8 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
         }
 
         /// <summary>
-        /// The device's archived session replaces MostRecentSession with its root element.
+        /// The device's archived session replaces MostRecentSession with its root element. With no
+        /// archived session, MostRecentSession is left as it is.
         /// </summary>
         private void AudiostarNotifyOnSessionTransfer()
         {
@@ -210,6 +212,8 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
             string archived = string.Empty;
             if (sessionList != null)
                 archived = sessionList.ArchivedSession;
+            if (string.IsNullOrEmpty(archived))
+                return;
 
             using (var textReader = new StringReader(archived))
             using (XmlReader xmlReader = XmlReader.Create(textReader))
@@ -398,15 +402,20 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
             patientListThread.Start();
         }
 
-        private void SetPatientList(string patientXml)
+        /// <summary>
+        /// Returns whether the list was handed to the device.
+        /// </summary>
+        private bool SetPatientList(string patientXml)
         {
-            if (deviceSync == null) return;
+            if (deviceSync == null) return false;
 
             var patientList = spiritHardware.GetInterface<IPatientList>();
             if (patientList != null)
             {
                 patientList.SavePatientList(patientXml);
+                return true;
             }
+            return false;
         }
 
         private void GetPatientListFile()
@@ -418,7 +427,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
                 // PatientListPath begins and ends with a backslash, so it joins directly onto
                 // CommonApplicationData and onto the file names.
                 var folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + PatientListPath;
-                var files = Directory.EnumerateFiles(folder, PatientListFileName + ".*").Where(s => (s.EndsWith(".xml") || s.EndsWith(".csv")));
+                var files = !Directory.Exists(folder) ? Enumerable.Empty<string>() : Directory.EnumerateFiles(folder, PatientListFileName + ".*").Where(s => (s.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)));
                 var filename = string.Empty;
                 // XML wins when both files exist, and names are compared ignoring case.
                 if (files.Contains(folder + XmlFileName, StringComparer.InvariantCultureIgnoreCase))
@@ -446,9 +455,8 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
                     Logger.Warn(ex);
                     SetPatientList(string.Empty);
                 }
-                else
+                else if (SetPatientList(doc.InnerXml))
                 {
-                    SetPatientList(doc.InnerXml);
                     // The file is deleted only after a valid list was handed over, so the same
                     // list is not sent again.
                     File.Delete(filename);

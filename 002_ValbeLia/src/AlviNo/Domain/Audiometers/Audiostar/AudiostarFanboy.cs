@@ -184,13 +184,18 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
             finally
             {
                 // The result, null on failure, is always published, and the property change is
-                // raised outside the lock.
+                // raised outside the lock. isConnecting is cleared only after that, so a
+                // disconnect waiting for this connect finds the device published.
                 lock (lockObject)
                 {
                     currentAudiostar = audiostarSpiritHardware;
-                    isConnecting = false;
                 }
                 currentAudiostarProperty.Value = audiostarSpiritHardware;
+                lock (lockObject)
+                {
+                    isConnecting = false;
+                    Monitor.PulseAll(lockObject);
+                }
             }
         }
 
@@ -198,9 +203,12 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
         {
             IGeneralHardware audiostarSpiritHardware = null;
 
-            // Taking the device out under the lock means only one caller disconnects it.
+            // Taking the device out under the lock means only one caller disconnects it. A connect
+            // in progress is waited for, so the device it brings is disconnected too.
             lock (lockObject)
             {
+                while (isConnecting)
+                    Monitor.Wait(lockObject);
                 if (currentAudiostar == null)
                     return;
 
