@@ -321,8 +321,8 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61
             }
             localSerialPort.DataReceived -= OnDataReceived;
             // An unconfirmed offer is handed back through the false answer alone, without
-            // re-registering.
-            if (pulled)
+            // re-registering, and a driver being disposed does not register again.
+            if (pulled || terminate)
             {
                 return;
             }
