@@ -123,7 +123,8 @@ namespace ValbeLia.Tests
         private const string FreeFieldTone = @"<Tone><Earside>Left</Earside><ConductionTypes>FF</ConductionTypes><MeasurementType>HL</MeasurementType><SignalTypeMasking>Undefined</SignalTypeMasking><THCondidtion>Unaided</THCondidtion>
     <TonePoint><Frequency>{0}</Frequency><StatusUT>Heard</StatusUT><IntensityUT>30</IntensityUT><StatusMT>Heard</StatusMT><IntensityMT>40</IntensityMT><IntensityMTMasked>60</IntensityMTMasked></TonePoint></Tone>";
 
-        private static readonly string FreeFieldSession = "<Data xmlns='uuid:ee2fbfd9-47a5-4dc8-a9eb-42d9995802ab'><Session><PureTone>" + string.Format(FreeFieldTone, 1000) +
+        // The pure-tone 10000 Hz point has no low-frequency slot, so it is skipped.
+        private static readonly string FreeFieldSession = "<Data xmlns='uuid:ee2fbfd9-47a5-4dc8-a9eb-42d9995802ab'><Session><PureTone>" + string.Format(FreeFieldTone, 1000) + string.Format(FreeFieldTone, 10000) +
             "</PureTone><HighFrequency>" + string.Format(FreeFieldTone, 10000) + "</HighFrequency></Session></Data>";
 
         private const string Session = @"<Data xmlns='uuid:ee2fbfd9-47a5-4dc8-a9eb-42d9995802ab'><Session>

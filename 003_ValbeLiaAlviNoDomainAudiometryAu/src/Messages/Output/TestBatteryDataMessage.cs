@@ -310,16 +310,17 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 
 				public TValue LowFrequencyMeasurement(Hertz frequency)
 				{
-					// A null frequency gives default(TValue). A frequency missing from the low
-					// list throws KeyNotFoundException.
-					return frequency != null ? this.lowFrequencyMeasurements[frequency] : default(TValue);
+					// A null frequency, or one missing from the low list, gives default(TValue).
+					TValue measurement;
+					return frequency != null && this.lowFrequencyMeasurements.TryGetValue(frequency, out measurement) ? measurement : default(TValue);
 				}
 
 				public TValue HighFrequencyMeasurement(Hertz frequency)
 				{
-					// Only the nine high frequencies are valid keys here. Any other non-null
-					// frequency throws KeyNotFoundException.
-					return frequency != null ? this.highFrequencyMeasurements[frequency] : default(TValue);
+					// Only the nine high frequencies have a slot here. Any other frequency gives
+					// default(TValue).
+					TValue measurement;
+					return frequency != null && this.highFrequencyMeasurements.TryGetValue(frequency, out measurement) ? measurement : default(TValue);
 				}
 
 				public virtual void Encode(TextWriter textWriter)
