@@ -36,7 +36,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
         public const string CsvFileName = "PatientList.csv";
         public const string PatientListPath = @"\ValbeLia\IXTADOR Instrument Service\PatientList\";
 
-        private readonly AudiostarFanboy audiostarFanboy;
+        private readonly AudiostarConnector audiostarConnector;
         private IGeneralHardware spiritHardware;
         private IDeviceSync deviceSync;
         private INotify audiostarNotify;
@@ -58,8 +58,8 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
 
         public AudiostarAudiogramSource()
         {
-            audiostarFanboy = new AudiostarFanboy();
-            audiostarFanboy.PropertyChanged += OnAudiostarFanboyPropertyChangedEvent;
+            audiostarConnector = new AudiostarConnector();
+            audiostarConnector.PropertyChanged += OnAudiostarConnectorPropertyChangedEvent;
             updateDateTimeTimer.Elapsed += OnUdateDateTimerElapsed;
         }
 
@@ -73,7 +73,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
         public bool UpdateDateTime
         {
             get { return updateDateTime; }
-            // The timer only starts while a device is bound. Otherwise the fanboy change handler
+            // The timer only starts while a device is bound. Otherwise the connector change handler
             // starts it on connect, based on this flag.
             set
             {
@@ -88,12 +88,12 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
         #region Private Methods
 
         /// <summary>
-        /// Rebinds to whatever device the fanboy now reports. Subscriptions on the old device are
-        /// removed first, so its events can no longer change this source.
+        /// Rebinds to whatever device the connector now reports. Subscriptions on the old device
+        /// are removed first, so its events can no longer change this source.
         /// </summary>
-        private void OnAudiostarFanboyPropertyChangedEvent(object sender, PropertyChangedEventArgs e)
+        private void OnAudiostarConnectorPropertyChangedEvent(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != AudiostarFanboy.CurrentAudiostarPropertyName)
+            if (e.PropertyName != AudiostarConnector.CurrentAudiostarPropertyName)
                 return;
 
             if (spiritHardware != null)
@@ -125,7 +125,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
 
             // A null device clears the most recent session and stops the clock timer. A non-null
             // one is enabled only if it offers IDeviceSync.
-            spiritHardware = audiostarFanboy.CurrentAudiostar;
+            spiritHardware = audiostarConnector.CurrentAudiostar;
             if (spiritHardware != null)
             {
                 try
@@ -231,18 +231,18 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
             // InstrumentType is set before connecting, so it is ready when the first device change
             // notification arrives.
             InstrumentType = new ShortText(AudiometerType.Audiostar.ToString());
-            audiostarFanboy.Start();
+            audiostarConnector.Start();
         }
 
         /// <summary>
-        /// Also stops the fanboy's USB watcher, not only the current connection.
+        /// Also stops the connector's USB watcher, not only the current connection.
         /// </summary>
         public void Stop()
         {
             IsEnabled = false;
             spiritHardware = null;
             deviceSync = null;
-            audiostarFanboy.Stop();
+            audiostarConnector.Stop();
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
             IsEnabled = false;
             spiritHardware = null;
             deviceSync = null;
-            audiostarFanboy.DisconnectFromAudiostar();
+            audiostarConnector.DisconnectFromAudiostar();
         }
 
         public override void RefreshMostRecentSession()

@@ -16,7 +16,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
     /// Watches USB for the instrument's vendor and product ids and publishes the connected hardware
     /// through CurrentAudiostar. Null means no device is connected.
     /// </summary>
-    public class AudiostarFanboy : NotifyPropertyChanged
+    public class AudiostarConnector : NotifyPropertyChanged
     {
         #region Decls
 
@@ -25,7 +25,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
 
         public static readonly string CurrentAudiostarPropertyName = GetPropertyName(x => x.CurrentAudiostar);
 
-        private static readonly Type ClassType = typeof(AudiostarFanboy);
+        private static readonly Type ClassType = typeof(AudiostarConnector);
         private static readonly ILog Logger = LogManager.GetLogger(ClassType);
 
         private UsbDeviceArrivalWatcher usbDeviceArrivalWatcher;
@@ -40,9 +40,9 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
 
         #region Constructor
 
-        public AudiostarFanboy()
+        public AudiostarConnector()
         {
-            var factory = new PropertyFactory<AudiostarFanboy>(OnPropertyChangedEvent);
+            var factory = new PropertyFactory<AudiostarConnector>(OnPropertyChangedEvent);
             factory.CreateProperty(CurrentAudiostarPropertyName, out currentAudiostarProperty);
             // The watcher starts in the constructor, so a device arrival can connect before Start
             // is called.
@@ -58,7 +58,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
             get { return currentAudiostarProperty.Value; }
         }
 
-        private static string GetPropertyName(Expression<Func<AudiostarFanboy, object>> propertyExpression)
+        private static string GetPropertyName(Expression<Func<AudiostarConnector, object>> propertyExpression)
         {
             return TypeUtil.GetPropertyName(propertyExpression);
         }
