@@ -40,7 +40,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
         private IGeneralHardware spiritHardware;
         private IDeviceSync deviceSync;
         private INotify audiostarNotify;
-        private Version versioniInfo;
+        private Version versionInfo;
         private bool updateDateTime;
 
         /// <summary>
@@ -60,15 +60,15 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
         {
             audiostarConnector = new AudiostarConnector();
             audiostarConnector.PropertyChanged += OnAudiostarConnectorPropertyChangedEvent;
-            updateDateTimeTimer.Elapsed += OnUdateDateTimerElapsed;
+            updateDateTimeTimer.Elapsed += OnUpdateDateTimeTimerElapsed;
         }
 
         #endregion
 
-        public Version AudioStarVersionInfo { get { return versioniInfo; } }
+        public Version AudioStarVersionInfo { get { return versionInfo; } }
 
         /// <summary>
-        /// Indicates whether to udpate the Audiostar date and time.
+        /// Indicates whether to update the Audiostar date and time.
         /// </summary>
         public bool UpdateDateTime
         {
@@ -133,7 +133,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
                     deviceSync = spiritHardware.GetInterface<IDeviceSync>();
                     audiostarNotify = spiritHardware.GetInterface<INotify>();
                     IVersionInfo info = spiritHardware.GetInterface<IVersionInfo>();
-                    versioniInfo = info.FirmwareVersion;
+                    versionInfo = info.FirmwareVersion;
 
                     if (deviceSync != null)
                     {
@@ -141,7 +141,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
 
                         // Session-transfer notifications are tied to the same firmware check as
                         // patient-list requests.
-                        if (audiostarNotify != null && versioniInfo >= new Version(1, 1))     // audiostarNotify.PatientListRequested not supported by firmware versions < 1.1
+                        if (audiostarNotify != null && versionInfo >= new Version(1, 1))     // audiostarNotify.PatientListRequested not supported by firmware versions < 1.1
                         {
                             audiostarNotify.PatientListRequested += OnPatientListRequested;
                             audiostarNotify.SessionTransfer += AudiostarNotifyOnSessionTransfer;
@@ -150,7 +150,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
                         // Instr serial number
                         IInstrument instrument = spiritHardware.GetInterface<IInstrument>();
                         SerialNumber = instrument == null ? DefaultSerialNumber : ShortText.CreateShortText(instrument.SerialNumber);
-                        Logger.InfoFormat("AudioStar Pro Version: {0}.  Serial Number:  {1}", versioniInfo, SerialNumber);
+                        Logger.InfoFormat("AudioStar Pro Version: {0}.  Serial Number:  {1}", versionInfo, SerialNumber);
                         IsEnabled = true;
                     }
                     else
@@ -173,7 +173,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
             }
         }
 
-        private void OnUdateDateTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private void OnUpdateDateTimeTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             CheckDateTime();
         }
@@ -187,13 +187,13 @@ namespace ValbeLia.AlviNo.Domain.Audiometers.Audiostar
 
             try
             {
-                var rcc = spiritHardware.GetInterface<IRealTimeClock>();
-                var dt = rcc.DateTime;
+                var realTimeClock = spiritHardware.GetInterface<IRealTimeClock>();
+                var dt = realTimeClock.DateTime;
                 // Duration makes the gap absolute: a clock 30 s ahead is kept, and one 90 s behind
                 // is reset to the PC time.
                 if ((dt - DateTime.Now).Duration() >= timeTolerance)
                 {
-                    rcc.DateTime = DateTime.Now;
+                    realTimeClock.DateTime = DateTime.Now;
                 }
             }
             catch (Exception ex)
