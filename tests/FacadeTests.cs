@@ -81,8 +81,8 @@ namespace ValbeLia.Tests
             Assert.Same(Stimulus.WhiteNoise, left.SpeechTestPart.MaskingType);
             Assert.Null(right.SpeechTestPart.TestEarThreshold);
             var sisi = left.SisiTestPart.LowFrequencyMeasurement(FrequencyUtil.F1000);
-            Assert.Equal(20, (double)sisi.TestEarThresholdField.HearingLevel);
-            Assert.Equal(1, (double)sisi.PulseHeightField);
+            Assert.Equal(20, (double)sisi.TestEarThreshold.HearingLevel);
+            Assert.Equal(1, (double)sisi.PulseHeight);
             Assert.Equal(15, sisi.NumberOfResponses);
         }
 

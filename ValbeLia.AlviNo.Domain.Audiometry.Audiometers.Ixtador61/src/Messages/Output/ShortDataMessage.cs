@@ -205,7 +205,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
             get { return channel1InterruptField.Value; }
             set { channel1InterruptField.Value = value; }
         }
-        public Decibel Channe21HearingLevel
+        public Decibel Channel2HearingLevel
         {
             get { return new Decibel( channel2HearingLevelField.Value ); }
             set { channel2HearingLevelField.Value = new Decibel( value ); }

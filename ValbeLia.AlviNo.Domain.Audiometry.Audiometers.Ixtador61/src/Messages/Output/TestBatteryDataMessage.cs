@@ -329,8 +329,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 					// define the wire layout.
 					foreach (Hertz frequency in LowFrequencies)
 					{
-						var data = this.lowFrequencyMeasurements[frequency];
-						data.Encode(textWriter);
+						this.lowFrequencyMeasurements[frequency].Encode(textWriter);
 					}
 
 					foreach (Hertz frequency in HighFrequencies)
@@ -422,7 +421,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 					set { this.testEarThresholdField.Value = value; }
 				}
 
-				public Measurement MaskingingEarThreshold
+				public Measurement MaskingEarThreshold
 				{
 					get { return this.maskingEarThresholdField.Value; }
 					set { this.maskingEarThresholdField.Value = value; }
@@ -499,13 +498,13 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 					this.fieldFactory.Create(out this.numberCorrectField, 2, 0, 99);
 				}
 
-				public Measurement TestEarThresholdField
+				public Measurement TestEarThreshold
 				{
 					get { return this.testEarThresholdField.Value; }
 					set { this.testEarThresholdField.Value = value; }
 				}
 
-				public Decibel PulseHeightField
+				public Decibel PulseHeight
 				{
 					get { return this.pulseHeightField.Value; }
 					set { this.pulseHeightField.Value = value; }

@@ -43,7 +43,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Outpu
 
             // The cast drops any fractional decibels before doubling, so encoded levels are always
             // even.
-            var hearingLevel = (int)FixHearingLevelIfNeeded((int)measurement.HearingLevel);
+            var hearingLevel = FixHearingLevelIfNeeded((int)measurement.HearingLevel);
             var encodedHearingLevel = hearingLevel * 2;
             if (measurement.HasNoResponse)
             {
