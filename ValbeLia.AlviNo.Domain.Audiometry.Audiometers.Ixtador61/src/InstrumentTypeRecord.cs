@@ -26,11 +26,10 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61
 
         public int ProcessData(string receivedData)
         {
-            char[] rxDataArray = receivedData.ToCharArray();
             if (receivedData.Length == LENGTH)
             {
                 //it's the right length
-                if (rxDataArray[(int)recordOffset.RecordType] == InstrumentTypeRecord.RECORD_TYPE)
+                if (receivedData[(int)recordOffset.RecordType] == InstrumentTypeRecord.RECORD_TYPE)
                 {
                     // The revision is characters 4 to 8 inclusive.
                     software_revision = receivedData.Substring((int)recordOffset.SoftwareRevision, InstrumentTypeRecord.SOFTWARE_REV_NUM_CHARS);

@@ -150,7 +150,8 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61
         /// </summary>
         public void RequestTestData()
         {
-            PushButtonCodeRecord command = new PushButtonCodeRecord(47, 3);
+            PushButtonCodeRecord command = new PushButtonCodeRecord((int)PushButtonCodeRecord.FUNCTIONS.DataTransfer,
+                                                                     (int)PushButtonCodeRecord.DATA_TRANSFER_SUBCODES.TestBatteryDataRecord);
             WritePushButtonCodeRecord(command);
         }
 
@@ -190,8 +191,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61
 
         private void DriverTask()
         {
-            ConnectionStatus ixtadorConnectionState = connectionStatus;
-            switch (ixtadorConnectionState)
+            switch (connectionStatus)
             {
                 case ConnectionStatus.Disconnected:
                     {
@@ -265,7 +265,7 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61
 
         private void RequestDeviceInfo()
         {
-            PushButtonCodeRecord command = new PushButtonCodeRecord(43,
+            PushButtonCodeRecord command = new PushButtonCodeRecord((int)PushButtonCodeRecord.FUNCTIONS.TransmitUnitIdRecord,
                                                                      PushButtonCodeRecord.UNIT_ID_RECORD_SUBCODE);
             WritePushButtonCodeRecord(command);
         }

@@ -23,11 +23,9 @@ namespace ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61
 		/// </summary>
 		public int ProcessData(string receivedData)
 		{
-			char[] c = receivedData.ToCharArray();
-
 			// The length test runs first, so a shorter string such as an empty one never reaches
 			// the index.
-			if (receivedData.Length == LENGTH && c[(int)recordOffset.RecordType] == RECORD_TYPE)
+			if (receivedData.Length == LENGTH && receivedData[(int)recordOffset.RecordType] == RECORD_TYPE)
 			{
 				if (requestMoreData != null)
 				{
