@@ -81,8 +81,8 @@ namespace ValbeLia.GalvoTor
 
                 using (var writer = root.AppendChild())
                 {
-                    var aXS = new XmlSerializer(typeof(Configuration));
-                    aXS.Serialize(writer, this);
+                    var xmlSerializer = new XmlSerializer(typeof(Configuration));
+                    xmlSerializer.Serialize(writer, this);
                 }
 
                 xmlDoc.Save(xmlPath);

@@ -16,7 +16,6 @@ using ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Output;
 using ValbeLia.AlviNo.Domain.Communication;
 using ValbeLia.AlviNo.Domain.Messages.Output;
 using log4net;
-using InstrTypeMessage = ValbeLia.AlviNo.Domain.Audiometry.Audiometers.Ixtador61.Messages.Output.InstrumentTypeMessage;
 using Measurement = ValbeLia.AlviNo.Domain.Messages.Output.Measurement;
 
 namespace ValbeLia.GalvoTor
@@ -198,7 +197,7 @@ namespace ValbeLia.GalvoTor
             {
                 return;
             }
-            facade.server.SendMessage(new InstrTypeMessage());
+            facade.server.SendMessage(new InstrumentTypeMessage());
         }
 
         private static void TransferShortDataRecord(Ixtador61Facade facade)
@@ -364,17 +363,17 @@ namespace ValbeLia.GalvoTor
                     Measurement.CreateMeasurement(
                         speechPointElement.Element(AudiostarXmlNamespace + "Intensity1").Value, null);
 
-                speechTest.MaskingingEarThreshold =
+                speechTest.MaskingEarThreshold =
                     Measurement.CreateMeasurement(
                         speechPointElement.Element(AudiostarXmlNamespace + "Intensity1Masked").Value, null);
 
-                Int16 numberPercentage;
+                Int16 numberCorrect;
                 // A failed parse leaves zero here rather than throwing.
                 Int16.TryParse(
                     speechPointElement.Element(AudiostarXmlNamespace + "WordsRepeatedCorrect").Value,
-                    out numberPercentage);
+                    out numberCorrect);
 
-                speechTest.NumberCorrect = numberPercentage;
+                speechTest.NumberCorrect = numberCorrect;
 
                 Int16 percentage;
                 Int16.TryParse(
@@ -385,7 +384,7 @@ namespace ValbeLia.GalvoTor
                 // example, 20 words correct at a score of 80 gives 20 / 0.80 = 25 presented. A
                 // score of zero or below, or one that fails to parse, gives 0 rather than dividing
                 // by zero. The result is truncated toward zero by the cast to short.
-                speechTest.NumberPresented = percentage <= 0 ? 0 : (short)(numberPercentage / (percentage / 100.00));
+                speechTest.NumberPresented = percentage <= 0 ? 0 : (short)(numberCorrect / (percentage / 100.00));
 
                 var tempSignalTypeMaskingValue = speechElement.Element(AudiostarXmlNamespace + "SignalTypeMasking").Value;
 
@@ -432,9 +431,9 @@ namespace ValbeLia.GalvoTor
                 return;
             }
 
-            foreach (var mElement in sisiElement.Descendants(AudiostarXmlNamespace + "Measured"))
+            foreach (var measuredElement in sisiElement.Descendants(AudiostarXmlNamespace + "Measured"))
             {
-                XElement element = mElement.Element(AudiostarXmlNamespace + "SISI");
+                XElement element = measuredElement.Element(AudiostarXmlNamespace + "SISI");
 
                 Hertz frequency = FrequencyUtil.Convert(element.Element(AudiostarXmlNamespace + FrequencyMoniker).Value);
 
@@ -444,22 +443,22 @@ namespace ValbeLia.GalvoTor
                     testBatteryDataMessage.LeftEarTestBattery : testBatteryDataMessage.RightEarTestBattery;
 
                 // A later Measured entry for the same ear and frequency overwrites an earlier one.
-                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).TestEarThresholdField =
+                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).TestEarThreshold =
                     Measurement.Convert(element.Element(AudiostarXmlNamespace + "Intensity").Value);
 
-                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).PulseHeightField =
+                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).PulseHeight =
                     Decibel.Convert(element.Element(AudiostarXmlNamespace + "SISIStep").Value);
 
                 // Convert.ToInt16 throws on non-numeric text or values outside the short range,
                 // unlike the TryParse calls in the speech part.
-                Int16 pulse = Convert.ToInt16(element.Element(AudiostarXmlNamespace + "NumberOfResponses").Value);
+                Int16 numberOfResponses = Convert.ToInt16(element.Element(AudiostarXmlNamespace + "NumberOfResponses").Value);
                 
-                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).NumberOfResponses = pulse;
+                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).NumberOfResponses = numberOfResponses;
 
 
-                Int16 percent = Convert.ToInt16(element.Element(AudiostarXmlNamespace + "NumberPresented").Value);
+                Int16 numberPresented = Convert.ToInt16(element.Element(AudiostarXmlNamespace + "NumberPresented").Value);
 
-                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).NumberPresented = percent;
+                testBattery.SisiTestPart.LowFrequencyMeasurement(frequency).NumberPresented = numberPresented;
             }
         }
 
@@ -521,7 +520,7 @@ namespace ValbeLia.GalvoTor
                         {
                             // The category is decided per Tone block from all its frequencies
                             // together, not per point.
-                            var frequencyCategory = GetFrequencyCatagory(tonePoints);
+                            var frequencyCategory = GetFrequencyCategory(tonePoints);
 
                             if (frequencyCategory == FrequencyCategory.Low && !shouldCaptureLowFrequencyData)
                             {
@@ -592,27 +591,27 @@ namespace ValbeLia.GalvoTor
 
                                 if (maskedStatusValue != UndefinedValue)
                                 {
-                                    var unmaskedMeasurment = new Measurement(
+                                    var testEarMeasurement = new Measurement(
                                                                     Decibel.Convert(tonePoint.Element(AudiostarXmlNamespace + IntensityMtMoniker).Value),
                                                                     maskedStatusValue != HeardValue);
 
-                                    var maskedMeasurment = new Measurement(
+                                    var maskingEarMeasurement = new Measurement(
                                                                     Decibel.Convert(tonePoint.Element(AudiostarXmlNamespace + IntensityMtMaskedMoniker).Value),
                                                                     maskedStatusValue != HeardValue);
 
                                     if (conductionType == AirConductionValue)
                                     {
-                                        pureToneData.AirConductionTestEar = unmaskedMeasurment;
-                                        pureToneData.AirConductionMaskingEar = maskedMeasurment;
+                                        pureToneData.AirConductionTestEar = testEarMeasurement;
+                                        pureToneData.AirConductionMaskingEar = maskingEarMeasurement;
                                     }
                                     else if (conductionType == FreeFieldConductionValue)
                                     {
-                                        pureToneData.SoundField = unmaskedMeasurment;
+                                        pureToneData.SoundField = testEarMeasurement;
                                     }
                                     else
                                     {
-                                        pureToneData.BoneConductionTestEar = unmaskedMeasurment;
-                                        pureToneData.BoneConductionMaskingEar = maskedMeasurment;
+                                        pureToneData.BoneConductionTestEar = testEarMeasurement;
+                                        pureToneData.BoneConductionMaskingEar = maskingEarMeasurement;
                                     }
                                 }
                             }
@@ -669,10 +668,6 @@ namespace ValbeLia.GalvoTor
 
                         foreach (var tonePoints in toneBlocks)
                         {
-                            
-                            var fetchMeasurementFunc = (Func<Hertz, TestBatteryDataMessage.TestBattery.PureToneData>)
-                                                       testBattery.PureToneTestPart.LowFrequencyMeasurement;
-
                             foreach (var tonePoint in tonePoints)
                             {
                                 Hertz frequency = FrequencyUtil.Convert(tonePoint.Element(AudiostarXmlNamespace + FrequencyMoniker).Value);
@@ -684,7 +679,7 @@ namespace ValbeLia.GalvoTor
                                     continue;
                                 }
 
-                                TestBatteryDataMessage.TestBattery.PureToneData pureToneData = fetchMeasurementFunc(frequency);
+                                TestBatteryDataMessage.TestBattery.PureToneData pureToneData = testBattery.PureToneTestPart.LowFrequencyMeasurement(frequency);
                                 if (pureToneData == null)
                                 {
                                     // Don't transmit bad frequency data
@@ -727,27 +722,27 @@ namespace ValbeLia.GalvoTor
 
                                 if (maskedStatusValue != UndefinedValue)
                                 {
-                                    var unmaskedMeasurment = new Measurement(
+                                    var testEarMeasurement = new Measurement(
                                         Decibel.Convert(tonePoint.Element(AudiostarXmlNamespace + IntensityMtMoniker).Value),
                                         maskedStatusValue != HeardValue);
 
-                                    var maskedMeasurment = new Measurement(
+                                    var maskingEarMeasurement = new Measurement(
                                         Decibel.Convert(tonePoint.Element(AudiostarXmlNamespace + IntensityMtMaskedMoniker).Value),
                                         maskedStatusValue != HeardValue);
 
                                     if (conductionType == AirConductionValue)
                                     {
-                                        pureToneData.AirConductionTestEar = unmaskedMeasurment;
-                                        pureToneData.AirConductionMaskingEar = maskedMeasurment;
+                                        pureToneData.AirConductionTestEar = testEarMeasurement;
+                                        pureToneData.AirConductionMaskingEar = maskingEarMeasurement;
                                     }
                                     else if (conductionType == FreeFieldConductionValue)
                                     {
-                                        pureToneData.SoundField = unmaskedMeasurment;
+                                        pureToneData.SoundField = testEarMeasurement;
                                     }
                                     else
                                     {
-                                        pureToneData.BoneConductionTestEar = unmaskedMeasurment;
-                                        pureToneData.BoneConductionMaskingEar = maskedMeasurment;
+                                        pureToneData.BoneConductionTestEar = testEarMeasurement;
+                                        pureToneData.BoneConductionMaskingEar = maskingEarMeasurement;
                                     }
                                 }
                             }
@@ -762,7 +757,7 @@ namespace ValbeLia.GalvoTor
         /// Unreadable frequencies are dropped and duplicates count once before the category is
         /// decided.
         /// </summary>
-        private static FrequencyCategory GetFrequencyCatagory(IEnumerable<XElement> tonePoints)
+        private static FrequencyCategory GetFrequencyCategory(IEnumerable<XElement> tonePoints)
         {
             HashSet<Hertz> hashset = new HashSet<Hertz>();
 

@@ -13,8 +13,6 @@ using ValbeLia.GalvoTor.AudiostarPublicInterface;
 
 using log4net;
 
-using AboutWindow = ValbeLia.GalvoTor.GUI.AboutWindow;
-
 namespace ValbeLia.GalvoTor
 {
     /// <summary>
@@ -43,7 +41,7 @@ namespace ValbeLia.GalvoTor
         private static NotifyIcon notifyIcon;
 
         private static AboutWindow aboutWindow;
-        private static SerialPortSettingsWindow SerialPortSettingsWindow;
+        private static SerialPortSettingsWindow serialPortSettingsWindow;
         private static ErrorView errorView;
 
         private static bool previousSetSerialManually;
@@ -274,7 +272,7 @@ namespace ValbeLia.GalvoTor
             // Snapshot taken so Cancel can undo edits made through the live view model.
             previousSetSerialManually = serialSettingsViewModel.SetManually;
 
-            if (SerialPortSettingsWindow == null)
+            if (serialPortSettingsWindow == null)
             {
                 if (facadeConnector != null)
                 {
@@ -282,16 +280,16 @@ namespace ValbeLia.GalvoTor
                     // opened.
                     serialSettingsViewModel.CurrentSerialPort = facadeConnector.COMPortCreated ?? facadeConnector.SavedPort;
                 }
-                SerialPortSettingsWindow = new SerialPortSettingsWindow { DataContext = serialSettingsViewModel };
-                SerialPortSettingsWindow.CommandBindings.AddRange(serialSettingsViewModel.CommandBindings);
-                ElementHost.EnableModelessKeyboardInterop(SerialPortSettingsWindow);
-                SerialPortSettingsWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                SerialPortSettingsWindow.ShowDialog();
-                SerialPortSettingsWindow = null;
+                serialPortSettingsWindow = new SerialPortSettingsWindow { DataContext = serialSettingsViewModel };
+                serialPortSettingsWindow.CommandBindings.AddRange(serialSettingsViewModel.CommandBindings);
+                ElementHost.EnableModelessKeyboardInterop(serialPortSettingsWindow);
+                serialPortSettingsWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+                serialPortSettingsWindow.ShowDialog();
+                serialPortSettingsWindow = null;
             }
             else
             {
-                SerialPortSettingsWindow.RequestBringToFront();
+                serialPortSettingsWindow.RequestBringToFront();
             }
         }
 
@@ -301,14 +299,14 @@ namespace ValbeLia.GalvoTor
             // configuration and the snapshot.
             serialSettingsViewModel.EnableDataPort = configuration.EnableIxtador61DataPort;
             serialSettingsViewModel.SetManually = previousSetSerialManually;
-            SerialPortSettingsWindow.Close();
+            serialPortSettingsWindow.Close();
         }
 
         private static void OnSerialSettingsSave()
         {
             configuration.EnableIxtador61DataPort = serialSettingsViewModel.EnableDataPort;
             configuration.Save();
-            SerialPortSettingsWindow.Close();
+            serialPortSettingsWindow.Close();
             if (facadeConnector != null)
             {
                 // The manual port choice must reach the connector before it is disposed.

@@ -14,7 +14,7 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
             audiogramSourceData = audiogramSource;
         }
 
-        public event Action<bool> DeviceConnectionChanged = (param0) =>
+        public event Action<bool> DeviceConnectionChanged = (connected) =>
         {
         };
 

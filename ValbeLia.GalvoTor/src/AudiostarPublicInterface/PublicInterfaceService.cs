@@ -46,7 +46,7 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
             host.Open();
         }
 
-        public event Action<bool> DeviceConnectionChanged = (param0) =>
+        public event Action<bool> DeviceConnectionChanged = (connected) =>
         {
         };
 
@@ -354,7 +354,7 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
         /// </summary>
         private void Disconnect(object timeout)
         {
-            ((IDeviceConnection)audiogramSourceData).Disconnect();
+            audiogramSourceData.Disconnect();
 
             lock (reconnectTimerLock)
             {
@@ -379,7 +379,7 @@ namespace ValbeLia.GalvoTor.AudiostarPublicInterface
 
         private void Connect()
         {
-            ((IDeviceConnection)audiogramSourceData).Start();
+            audiogramSourceData.Start();
         }
 
         private void KillReconnectTimer()

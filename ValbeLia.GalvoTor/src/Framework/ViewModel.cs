@@ -9,7 +9,7 @@ namespace ValbeLia.GalvoTor.Framework
         /// <summary>
         /// Starts with an empty handler so OnPropertyChanged can raise it without a null check.
         /// </summary>
-        public event PropertyChangedEventHandler PropertyChanged = (param0, param1) =>
+        public event PropertyChangedEventHandler PropertyChanged = (sender, e) =>
         {
         };
         public CommandBindingCollection CommandBindings { get { return commandBindings; } }
